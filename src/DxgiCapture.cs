@@ -126,7 +126,7 @@ sealed class DxgiCapture : IDisposable
     /// Receives the frame info written by AcquireNextFrame; LastFrameInfo reads its fields at fixed
     /// offsets 0, 8, 16 and 24.
     /// </summary>
-    readonly IntPtr frameInfo = Marshal.AllocHGlobal(64);
+    IntPtr frameInfo = Marshal.AllocHGlobal(64);
 
     /// <summary>
     /// On success this object owns device, context and duplication. If CreateTexture2D throws,
@@ -318,5 +318,6 @@ sealed class DxgiCapture : IDisposable
         Release(ref context);
         Release(ref device);
         Marshal.FreeHGlobal(frameInfo);
+        frameInfo = IntPtr.Zero;
     }
 }

@@ -45,6 +45,8 @@ public class DxgiCaptureTests
                     bool line = (x + 5) % 16 == 0 || (y + 3) % 16 == 0;
                     Assert.Equal(line ? Color.White.ToArgb() : Color.Black.ToArgb(), bmp.GetPixel(x, y).ToArgb());
                 }
+            // The using statement disposes the capture a second time, as IDisposable allows.
+            capture.Dispose();
         }
     }
 
