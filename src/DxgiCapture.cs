@@ -151,7 +151,7 @@ sealed class DxgiCapture : IDisposable
             Format = 87, // DXGI_FORMAT_B8G8R8A8_UNORM
             SampleCount = 1,
             Usage = 3, // D3D11_USAGE_STAGING
-            CPUAccessFlags = 131072, // D3D11_CPU_ACCESS_READ
+            CPUAccessFlags = 0x20000, // D3D11_CPU_ACCESS_READ
         };
         Check(Fn<CreateTexture2DFn>(device, SlotDeviceCreateTexture2D)(device, ref desc, IntPtr.Zero, out staging),
             "CreateTexture2D");
